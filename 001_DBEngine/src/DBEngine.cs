@@ -127,22 +127,25 @@ namespace DBEngine
                 }
                 else
                 {
-                    // This lock is held while waiting, so with N pool entries the next thread
-                    // polls every 30 ms and other new threads block behind it.
                     lock (cs_active_thread_connections)
                     {
                         if (active_thread_connections.ContainsKey(id_th))
                         {
                             l = active_thread_connections[id_th];
                         }
-                        else
+                    }
+                    // With all N pool entries taken the thread polls every 30 ms, outside the
+                    // lock, so that FreeConnection on another thread can hand over its entry.
+                    if (l == null)
+                    {
+                        l = Lock_ListaCnt();
+                        while (l == null)
                         {
+                            Thread.Sleep(30);
                             l = Lock_ListaCnt();
-                            while (l == null)
-                            {
-                                Thread.Sleep(30);
-                                l = Lock_ListaCnt();
-                            }
+                        }
+                        lock (cs_active_thread_connections)
+                        {
                             active_thread_connections[id_th] = l;
                         }
                     }
