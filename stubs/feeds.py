@@ -6,7 +6,7 @@ Usage: feeds.py PORT CERT KEY"""
 import datetime, math, socketserver, ssl, sys, urllib.parse
 from http.server import BaseHTTPRequestHandler
 
-# NBP tables: code -> (mid rate in PLN, name)
+# NBP tables: code -> mid rate in PLN
 TABLE_A = {"USD": 3.95, "EUR": 4.32, "CHF": 4.55, "GBP": 5.05, "CZK": 0.175, "DKK": 0.58,
            "NOK": 0.37, "SEK": 0.38, "HUF": 0.0112, "BGN": 2.21, "RON": 0.87, "TRY": 0.13,
            "UAH": 0.105, "INR": 0.048, "HRK": 0.57, "LTL": 1.25, "RUB": 0.044}

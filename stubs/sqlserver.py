@@ -9,8 +9,7 @@ write_lock = threading.Lock()
 
 
 def b_varchar(text):
-    data = text.encode("utf-16-le")
-    return bytes([len(text)]) + data
+    return bytes([len(text)]) + text.encode("utf-16-le")
 
 
 def us_varchar(text):
@@ -46,7 +45,7 @@ class Reader:
 
 
 def read_value(r):
-    """Reads one RPC parameter's TYPE_INFO and value; returns None for NULL."""
+    """Reads one RPC parameter's TYPE_INFO and value, as the procedure call sends them; None for NULL."""
     kind = r.unpack("<B")
     if kind in (0x26, 0x6D, 0x6F):  # INTN, FLTN, DATETIMN
         r.unpack("<B")
@@ -57,24 +56,13 @@ def read_value(r):
         if kind == 0x26:
             return int.from_bytes(raw, "little", signed=size > 1)
         if kind == 0x6D:
-            return struct.unpack("<d" if size == 8 else "<f", raw)[0]
-        days, ticks = struct.unpack("<iI" if size == 8 else "<HH", raw)
-        return datetime.datetime(1900, 1, 1) + datetime.timedelta(days=days, milliseconds=ticks * 10 / 3 if size == 8 else ticks * 60000)
-    if kind in (0xE7, 0xA7, 0xEF, 0xAF):  # NVARCHAR, VARCHAR, NCHAR, CHAR
-        maxlen = r.unpack("<H")
-        r.take(5)
-        encoding = "utf-16-le" if kind in (0xE7, 0xEF) else "latin-1"
-        if maxlen == 0xFFFF:  # PLP
-            if r.unpack("<Q") == 0xFFFFFFFFFFFFFFFF:
-                return None
-            data = b""
-            while True:
-                chunk = r.unpack("<I")
-                if chunk == 0:
-                    return data.decode(encoding)
-                data += r.take(chunk)
+            return struct.unpack("<d", raw)[0]
+        days, ticks = struct.unpack("<iI", raw)
+        return datetime.datetime(1900, 1, 1) + datetime.timedelta(days=days, milliseconds=ticks * 10 / 3)
+    if kind == 0xE7:  # NVARCHAR
+        r.take(7)  # maximum length, collation
         size = r.unpack("<H")
-        return None if size == 0xFFFF else r.take(size).decode(encoding)
+        return None if size == 0xFFFF else r.take(size).decode("utf-16-le")
     raise ValueError("type 0x%02X not supported" % kind)
 
 
@@ -114,8 +102,6 @@ class Handler(socketserver.BaseRequestHandler):
                     return
             elif kind == 0x03:
                 self.rpc(payload)
-            elif kind == 0x06:
-                self.send_message(0x04, done(0xFD, 0x0020))
             else:
                 self.send_message(0x04, self.error(102, "Only RPC calls are served here.") + done(0xFD, 0x0002))
 
