@@ -5,6 +5,7 @@ namespace DBEngine
     public class DBConnection
     {
         private DBEngine DB = null;
+        private object cs_DB = new object();
         public TSqlConnData mainSqlConnData { get; private set; }
         /// <summary>
         /// Creates the engine on first read, so the pool and master connection are set up only when
@@ -14,9 +15,12 @@ namespace DBEngine
         {
             get
             {
-                if(this.DB == null)
+                lock (cs_DB)
                 {
-                    this.DB = new DBEngine(typeof(SqlConnection), this.mainSqlConnData.getConnectionString());
+                    if(this.DB == null)
+                    {
+                        this.DB = new DBEngine(typeof(SqlConnection), this.mainSqlConnData.getConnectionString());
+                    }
                 }
                 return DB.Get_cnt() as SqlConnection;
             }
@@ -28,6 +32,7 @@ namespace DBEngine
         public DBConnection(DBConnection _DBEngine)
         {
             this.mainSqlConnData = _DBEngine.mainSqlConnData;
+            this.DB = _DBEngine.DB;
         }
         /// <summary>
         /// Uses the procedure name from the settings and returns null when that name is empty.
