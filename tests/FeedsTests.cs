@@ -60,10 +60,12 @@ public class FeedsTests
     [Fact]
     public void DailyRunIgnoresAChunkWithNoTableButFailsOnOtherErrors()
     {
-        // The second three-month chunk, Thursday to Friday, has no table B: 404.
+        // The second three-month chunk is the last day alone, a Thursday: table A has its own
+        // table, table B none (404).
         var kursy = new KontenerWalut();
-        Assert.Equal(1, new PobierzKursDzienny(kursy, Ustawienia(new DateTime(2024, 1, 3), new DateTime(2024, 4, 5), "KZT")).Run());
-        Assert.Equal(new DateTime(2024, 4, 5), kursy.Max(k => k.data));
+        Assert.Equal(1, new PobierzKursDzienny(kursy, Ustawienia(new DateTime(2024, 1, 3), new DateTime(2024, 4, 4), "USD", "KZT")).Run());
+        Assert.Equal(new DateTime(2024, 4, 4), kursy.Max(k => k.data));
+        Assert.Equal("069/A/NBP/2024", kursy.Single(k => k.waluta == "USD" && k.data == new DateTime(2024, 4, 4)).tabela_zrodlowa);
 
         var bezProxy = Ustawienia(new DateTime(2024, 1, 3), new DateTime(2024, 1, 5), "USD");
         bezProxy.Proxy = new Proxy("127.0.0.1", 1);
@@ -85,6 +87,9 @@ public class FeedsTests
             Assert.Equal(Math.Truncate(usd / pln * 1000000) / 1000000, rows["USD>PLN4"].kurs);
         }
 
-        Assert.Equal(0, new PobierzKursMiecieczny(new KontenerWalut(), Ustawienia(new DateTime(2024, 1, 1), new DateTime(2024, 1, 1), "USD")).Run());
+        // Without PLN on the list its rate still gives the cross rates, and no PLN rows are kept.
+        var bezPln = new KontenerWalut();
+        Assert.Equal(1, new PobierzKursMiecieczny(bezPln, Ustawienia(new DateTime(2024, 1, 1), new DateTime(2024, 1, 1), "USD")).Run());
+        Assert.Equal(new[] { "USD>EUR3", "USD>PLN4" }, bezPln.Select(k => k.waluta + ">" + k.waluta_docelowa + k.czy_kwartalny).OrderBy(k => k));
     }
 }

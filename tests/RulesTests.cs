@@ -75,6 +75,7 @@ public class RulesTests
         Assert.Null(pelne.walutyECB);
         Assert.Equal((new DateTime(2024, 1, 3), new DateTime(2024, 1, 10)), (pelne.data_od, pelne.data_do));
         Assert.Equal(("127.0.0.1", 3128), (pelne.Proxy.Adres, pelne.Proxy.Port));
+        Assert.Same(pelne.DBConn.mainSqlConnData, new Ustawienia(pelne).DBConn.mainSqlConnData);
 
         var minimalne = new Ustawienia(XDocument.Parse("<x>" + Polaczenie + "</x>"));
         Assert.Equal(0, minimalne.id_u);
@@ -82,7 +83,7 @@ public class RulesTests
         Assert.Null(minimalne.Proxy);
         Assert.Equal(DateTime.Today, minimalne.data_od.Date);
 
-        Assert.Throws<InvalidOperationException>(() => new Ustawienia(XDocument.Parse("<init><id_u>7</id_u></init>")));
+        Assert.Equal("Błąd inicjalizacji ustawień bazy danych.", Assert.Throws<Exception>(() => new Ustawienia(XDocument.Parse("<init><id_u>7</id_u></init>"))).Message);
         Assert.Equal("Błąd inicjalizacji ustawień bazy danych.", Assert.Throws<Exception>(() => new Ustawienia(XDocument.Parse("<init><TSqlConnData><user>kursy</user></TSqlConnData></init>"))).Message);
         Assert.Equal("Brak pliku inicjalizacyjnego.", Assert.Throws<Exception>(() => new KursyWalutAPI(null)).Message);
     }

@@ -24,8 +24,14 @@ namespace Data
             XmlSerializer serializer = new XmlSerializer(typeof(Eksport));
             // The file is created or overwritten at _src.
             TextWriter writer_tw = new StreamWriter(_src);                  
-            serializer.Serialize(writer_tw, this);
-            writer_tw.Close();
+            try
+            {
+                serializer.Serialize(writer_tw, this);
+            }
+            finally
+            {
+                writer_tw.Close();
+            }
         }
     }
 }

@@ -230,14 +230,19 @@ namespace Data
         public void CallbackDB(IAsyncResult ar)
         {
             PobierzThread task = (PobierzThread)ar.AsyncState;
-            // Keeps the first failure code. Once a download has returned non-1, later results are
-            // not read.
-            if(success == 1)
-                success = task.EndInvoke(ar);
-            counterThread--;
+            int wynik = task.EndInvoke(ar);
+            bool ostatni;
+            // Keeps the first failure code. The code and the counter are updated together, so two
+            // callbacks finishing at once can neither lose a failure nor both see zero.
+            lock (m_oPadlock)
+            {
+                if (Fsuccess == 1)
+                    Fsuccess = wynik;
+                ostatni = --FcounterThread == 0;
+            }
             // Only the callback that brings the counter to zero saves. Without a StopEvent nothing
             // is saved or reported.
-            if (counterThread == 0 && StopEvent!=null)
+            if (ostatni && StopEvent!=null)
             {
                 try
                 {
@@ -255,13 +260,17 @@ namespace Data
         public void CallbackXML(IAsyncResult ar)
         {
             PobierzThread task = (PobierzThread)ar.AsyncState;
-            if (success == 1)
-                success = task.EndInvoke(ar);
-            counterThread--;
-            if (counterThread == 0 && StopEvent != null)
+            int wynik = task.EndInvoke(ar);
+            bool ostatni;
+            lock (m_oPadlock)
             {
-                // The files are written to the current working directory and overwrite earlier
-                // exports.
+                if (Fsuccess == 1)
+                    Fsuccess = wynik;
+                ostatni = --FcounterThread == 0;
+            }
+            if (ostatni && StopEvent != null)
+            {
+                // The files are written beside the assemblies and overwrite earlier exports.
                 this.KursyDziennePLN.SerializeToFile("kurs_dzien_nbp.xml");
                 this.KursyECB.SerializeToFile("kurs_miesiac_ecb.xml");
                 StopEvent(success);

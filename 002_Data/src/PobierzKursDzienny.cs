@@ -216,7 +216,7 @@ namespace Data
                         output_date = interdate.AddDays(1);
                         interdate = output_date.AddMonths(3);
                     }
-                    while (output_date < data_do);
+                    while (output_date <= data_do);
                 }
 
                 #endregion

@@ -36,7 +36,7 @@ namespace Data
             data_od = new DateTime(FUstawienia.data_od.Year, FUstawienia.data_od.Month, 1);
             data_do = new DateTime(FUstawienia.data_do.Year, FUstawienia.data_do.Month, 1);
             // Swapped so that data_od is never after data_do.
-            if (FUstawienia.data_od > FUstawienia.data_do) { data_od = FUstawienia.data_do; data_do = FUstawienia.data_od; }
+            if (FUstawienia.data_od > FUstawienia.data_do) { DateTime od = data_od; data_od = data_do; data_do = od; }
             Executor = _KontenerWalut;
             // Years are counted inclusively. For example, 2019 to 2021 gives 2, and 2019, 2020 and
             // 2021 are fetched.
@@ -76,9 +76,10 @@ namespace Data
         }
 
         private void parseToContainer(XDocument _XmlDoc) {
-            // Keeps months within the range and currencies on the list. PLN rows are sorted first
-            // so EntryPLN is filled before other currencies use it.
-            foreach (XElement el_wlasc in (from el in _XmlDoc.Root.Element("kursy").Elements("kurs") where DateTime.ParseExact(el.Element("data").Value, "yyyy-MM", null) >= data_od && DateTime.ParseExact(el.Element("data").Value, "yyyy-MM", null) <= data_do && Waluty.Contains(el.Element("waluta").Value) select el).OrderByDescending(el=>el.Element("waluta").Value.Contains("PLN")))
+            // Keeps months within the range and currencies on the list, and PLN, which the cross
+            // rates need even when it is not listed. PLN rows are sorted first so EntryPLN is
+            // filled before other currencies use it.
+            foreach (XElement el_wlasc in (from el in _XmlDoc.Root.Element("kursy").Elements("kurs") where DateTime.ParseExact(el.Element("data").Value, "yyyy-MM", null) >= data_od && DateTime.ParseExact(el.Element("data").Value, "yyyy-MM", null) <= data_do && (Waluty.Contains(el.Element("waluta").Value) || el.Element("waluta").Value.Contains("PLN")) select el).OrderByDescending(el=>el.Element("waluta").Value.Contains("PLN")))
             {
                 KursWaluty KursWwaluty = new KursWaluty();
                 string data = el_wlasc.Element("data").Value;
@@ -100,6 +101,8 @@ namespace Data
                 // Stores PLN per one EUR for this month, for addPLNRate.
                 if (KursWwaluty.waluta.Contains("PLN"))
                     Executor.EntryPLN[KursWwaluty.data] = KursWwaluty.kurs / KursWwaluty.przelicznik;
+                if (!Waluty.Contains(KursWwaluty.waluta))
+                    continue;
 
                 KursWwaluty.waluta_docelowa = "EUR";
                 KursWwaluty.czy_kwartalny = 3;

@@ -29,7 +29,7 @@ namespace Data
             data_od = _Ustawienia.data_od;
             data_do = _Ustawienia.data_do;
             id_u = _Ustawienia.id_u;
-            if(DBConn!=null)
+            if(_Ustawienia.DBConn!=null)
                 this.DBConn = new DBEngine.DBConnection(_Ustawienia.DBConn);
             if (_Ustawienia.walutyECB != null)
                 this.walutyECB = new List<string>(_Ustawienia.walutyECB);
@@ -66,7 +66,7 @@ namespace Data
 
                 proxy =  new Proxy(adres, port);
             }
-            catch (NullReferenceException e) { TError.Dump(e); }
+            catch (Exception e) { TError.Dump(e); }
             return proxy;
         }
 
@@ -79,7 +79,7 @@ namespace Data
                         select dat;
                 data_od = DateTime.Parse(z.First().Value);
             }
-            catch (NullReferenceException e) { TError.Dump(e); }
+            catch (Exception e) { TError.Dump(e); }
             return data_od;
         }
 
@@ -91,7 +91,7 @@ namespace Data
                         select dat;
                 data_do = DateTime.Parse(z.First().Value);
             }
-            catch (NullReferenceException e) { TError.Dump(e); }
+            catch (Exception e) { TError.Dump(e); }
             return data_do;
         }
 
@@ -129,7 +129,7 @@ namespace Data
                 if (z != null)
                     id = int.Parse(z.Value);
             }
-            catch (NullReferenceException e) { TError.Dump(e); }
+            catch (Exception e) { TError.Dump(e); }
             return id;
         }
 
@@ -151,7 +151,7 @@ namespace Data
                 connData = zc.First();
 
             }
-            catch (NullReferenceException e) { TError.Dump(e); }
+            catch (Exception e) { TError.Dump(e); }
             return connData;
         }
 
