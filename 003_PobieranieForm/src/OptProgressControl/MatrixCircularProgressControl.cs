@@ -137,9 +137,11 @@ namespace OptProgressControl
             Rotation                         = Direction.CLOCKWISE;
             CalculateSpokesPoints();
 
-            // No SynchronizingObject is set, so Elapsed runs on a thread-pool thread. Start copies
-            // Interval again, so later values such as the designer's 100 apply there.
+            // The control is the SynchronizingObject, so once its handle exists Elapsed runs on
+            // the UI thread. Start copies Interval again, so later values such as the designer's
+            // 100 apply there.
             m_Timer                          = new System.Timers.Timer(Interval);
+            m_Timer.SynchronizingObject      = this;
             m_Timer.Elapsed                 += new ElapsedEventHandler(OnTimerElapsed);
         }
    
@@ -215,6 +217,7 @@ namespace OptProgressControl
         protected override void OnClientSizeChanged(EventArgs e)
         {
             CalculateSpokesPoints();
+            base.OnClientSizeChanged(e);
         }
      
         /// <summary>
@@ -256,6 +259,7 @@ namespace OptProgressControl
             stringFormat.Alignment          = StringAlignment.Center;
             e.Graphics.DrawString(sText, this.Font, stringBrush, this.m_CentrePt.X, this.m_CentrePt.Y,  stringFormat);
             stringBrush.Dispose();
+            stringFormat.Dispose();
 
             // Smooth out the edges of the spokes
             e.Graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
@@ -334,6 +338,11 @@ namespace OptProgressControl
             if (disposing && (components != null))
             {
                 components.Dispose();
+            }
+            if (disposing)
+            {
+                m_Timer.Dispose();
+                m_Pen.Dispose();
             }
 
             base.Dispose(disposing);

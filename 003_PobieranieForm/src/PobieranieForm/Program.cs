@@ -16,7 +16,7 @@ namespace PobieranieForm {
                 if (args[i] == "-silent_mode")
                     silent_mode = true;
                 if (args[i].Contains("-initXml"))
-                    init_xml = args[i].Split(new char[] { ':' }, 2)[1];
+                    init_xml = args[i].Split(new char[] { ':' }, 2).Last();
             }
 
             Application.EnableVisualStyles();
