@@ -227,22 +227,28 @@ namespace Data
             catch (SqlException e) { throw e; }
         }
 
-        public void CallbackDB(IAsyncResult ar)
+        /// <summary>
+        /// Ends one download and keeps the first failure code. The code and the counter are updated
+        /// together, so two callbacks finishing at once can neither lose a failure nor both see
+        /// zero. True for the callback that brings the counter to zero.
+        /// </summary>
+        private bool ZakonczPobieranie(IAsyncResult ar)
         {
             PobierzThread task = (PobierzThread)ar.AsyncState;
             int wynik = task.EndInvoke(ar);
-            bool ostatni;
-            // Keeps the first failure code. The code and the counter are updated together, so two
-            // callbacks finishing at once can neither lose a failure nor both see zero.
             lock (m_oPadlock)
             {
                 if (Fsuccess == 1)
                     Fsuccess = wynik;
-                ostatni = --FcounterThread == 0;
+                return --FcounterThread == 0;
             }
+        }
+
+        public void CallbackDB(IAsyncResult ar)
+        {
             // Only the callback that brings the counter to zero saves. Without a StopEvent nothing
             // is saved or reported.
-            if (ostatni && StopEvent!=null)
+            if (ZakonczPobieranie(ar) && StopEvent!=null)
             {
                 try
                 {
@@ -259,16 +265,7 @@ namespace Data
 
         public void CallbackXML(IAsyncResult ar)
         {
-            PobierzThread task = (PobierzThread)ar.AsyncState;
-            int wynik = task.EndInvoke(ar);
-            bool ostatni;
-            lock (m_oPadlock)
-            {
-                if (Fsuccess == 1)
-                    Fsuccess = wynik;
-                ostatni = --FcounterThread == 0;
-            }
-            if (ostatni && StopEvent != null)
+            if (ZakonczPobieranie(ar) && StopEvent != null)
             {
                 // The files are written beside the assemblies and overwrite earlier exports.
                 this.KursyDziennePLN.SerializeToFile("kurs_dzien_nbp.xml");
