@@ -15,7 +15,7 @@ public class RegDllTests
         Directory.CreateDirectory(Path.Combine(folder, "narzedzia"));
         File.WriteAllText(Path.Combine(folder, "narzedzia", "XLSParser.dll"), "");
         File.WriteAllText(Path.Combine(folder, "narzedzia", "CrystalView.dll"), "");
-        var info = new ProcessStartInfo("mono", Path.Combine(root, "004_RegDll/bin/Debug/net48/RegDll.exe") + " " + args)
+        var info = new ProcessStartInfo("mono", Path.Combine(root, "RegDll/bin/Debug/net48/RegDll.exe") + " " + args)
         {
             WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true
         };
