@@ -124,7 +124,7 @@ namespace Data
                 FUstawienia.data_do = _do;
             }
             KursyECB.Clear();
-            PobierzKursMiecieczny pobierajacy_miesieczny = new PobierzKursMiecieczny(KursyECB, new Ustawienia(FUstawienia), IncProgressEvent);
+            PobierzKursMiesieczny pobierajacy_miesieczny = new PobierzKursMiesieczny(KursyECB, new Ustawienia(FUstawienia), IncProgressEvent);
             PobierzThread o = new PobierzThread(pobierajacy_miesieczny.Run);
             counterThread++;
 

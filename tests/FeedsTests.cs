@@ -76,7 +76,7 @@ public class FeedsTests
     public void MonthlyRatesGiveEurRowsAndCrossRatesToPln()
     {
         var kursy = new KontenerWalut();
-        Assert.Equal(1, new PobierzKursMiecieczny(kursy, Ustawienia(new DateTime(2023, 12, 10), new DateTime(2024, 1, 20), "PLN", "USD")).Run());
+        Assert.Equal(1, new PobierzKursMiesieczny(kursy, Ustawienia(new DateTime(2023, 12, 10), new DateTime(2024, 1, 20), "PLN", "USD")).Run());
 
         Assert.Equal(8, kursy.Count);
         foreach (var miesiac in new[] { new DateTime(2023, 12, 1), new DateTime(2024, 1, 1) })
@@ -89,7 +89,7 @@ public class FeedsTests
 
         // Without PLN on the list its rate still gives the cross rates, and no PLN rows are kept.
         var bezPln = new KontenerWalut();
-        Assert.Equal(1, new PobierzKursMiecieczny(bezPln, Ustawienia(new DateTime(2024, 1, 1), new DateTime(2024, 1, 1), "USD")).Run());
+        Assert.Equal(1, new PobierzKursMiesieczny(bezPln, Ustawienia(new DateTime(2024, 1, 1), new DateTime(2024, 1, 1), "USD")).Run());
         Assert.Equal(new[] { "USD>EUR3", "USD>PLN4" }, bezPln.Select(k => k.waluta + ">" + k.waluta_docelowa + k.czy_kwartalny).OrderBy(k => k));
     }
 }

@@ -7,7 +7,7 @@ using System.Collections.Generic;
 
 namespace Data
 {
-    class PobierzKursMiecieczny : IPobieranie
+    class PobierzKursMiesieczny : IPobieranie
     {
         private string RestURL = @"https://api.galvedex.example/waluty/miesieczne.php?year={year}";
         private int FyearCount;
@@ -22,7 +22,7 @@ namespace Data
         public DateTime data_od { get; set; }
         public DateTime data_do { get; set; }
 
-        public PobierzKursMiecieczny (KontenerWalut _KontenerWalut, Ustawienia _ust, IncProgress _progress=null) {
+        public PobierzKursMiesieczny (KontenerWalut _KontenerWalut, Ustawienia _ust, IncProgress _progress=null) {
             if(_ust==null)
                 throw new Exception("Brak ustawień.");
             
