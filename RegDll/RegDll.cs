@@ -9,23 +9,23 @@ namespace RegDll
     {
         private static void Main(string[] args)
         {
-            bool flag = false;
-            bool flag3 = false;
-            bool flag4 = false;
+            bool args_given = false;
+            bool xlsparser_selected = false;
+            bool crystalview_selected = false;
             for (int i = 0; i < args.Length; i++)
             {
                 // Set for any argument, including unrecognized ones.
-                flag = true;
+                args_given = true;
                 switch (args[i])
                 {
                     case "-XLSParser.dll":
                         {
-                            flag3 = true;
+                            xlsparser_selected = true;
                             continue;
                         }
                     case "-CrystalView.dll":
                         {
-                            flag4 = true;
+                            crystalview_selected = true;
                             continue;
                         }
                 }
@@ -37,13 +37,13 @@ namespace RegDll
                 // A library is included when no argument was given or when its own switch was
                 // given. An unrecognized argument alone therefore selects nothing, and nothing
                 // runs.
-                if (!(flag && !flag3))
+                if (!(args_given && !xlsparser_selected))
                 {
                     // The relative path resolves against the working directory that cmd.exe
                     // inherits, not the helper's folder.
                     dll_paths.Add(@"narzedzia\XLSParser.dll");
                 }
-                if (!(flag && !flag4))
+                if (!(args_given && !crystalview_selected))
                 {
                     dll_paths.Add(@"narzedzia\CrystalView.dll");
                 }
@@ -68,17 +68,17 @@ namespace RegDll
             process.StartInfo.RedirectStandardOutput = true;
             process.StartInfo.CreateNoWindow = true;
             process.StartInfo.UseShellExecute = false;
-            foreach (string str in dll_paths)
+            foreach (string dll_path in dll_paths)
             {
                 // The same Process object restarts a fresh cmd.exe for each library, with
                 // unregister then register.
                 process.Start();
-                process.StandardInput.WriteLine("\"" + path_reg + "\" \"" + str + "\" /unregister");
+                process.StandardInput.WriteLine("\"" + path_reg + "\" \"" + dll_path + "\" /unregister");
                 process.StandardInput.Flush();
                 Thread.Sleep(300);
                 // /codebase records the DLL's file location in the registry, so the DLL must stay
                 // at that path.
-                process.StandardInput.WriteLine("\"" + path_reg + "\" \"" + str + "\" /tlb /codebase");
+                process.StandardInput.WriteLine("\"" + path_reg + "\" \"" + dll_path + "\" /tlb /codebase");
                 process.StandardInput.Flush();
                 Thread.Sleep(300);
                 // Closing standard input ends cmd.exe, which lets WaitForExit return.
