@@ -97,7 +97,7 @@ namespace PobieranieForm {
                 SendKeys.Send("{DOWN}");
         }
 
-        private void button1_Click(object sender, EventArgs e) {
+        private void downloadBTN_Click(object sender, EventArgs e) {
 
             // Now is compared with midnight of the chosen date, so today passes and only future
             // dates are rejected.
@@ -277,7 +277,7 @@ namespace PobieranieForm {
             this.downloadBTN.TabIndex = 0;
             this.downloadBTN.Text = "Pobierz";
             this.downloadBTN.UseVisualStyleBackColor = true;
-            this.downloadBTN.Click += new System.EventHandler(this.button1_Click);
+            this.downloadBTN.Click += new System.EventHandler(this.downloadBTN_Click);
             // 
             // odDTP
             // 
