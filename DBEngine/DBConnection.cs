@@ -29,10 +29,10 @@ namespace DBEngine
         {
             this.mainSqlConnData = _SqlConn;
         }
-        public DBConnection(DBConnection _DBEngine)
+        public DBConnection(DBConnection _DBConnection)
         {
-            this.mainSqlConnData = _DBEngine.mainSqlConnData;
-            this.DB = _DBEngine.DB;
+            this.mainSqlConnData = _DBConnection.mainSqlConnData;
+            this.DB = _DBConnection.DB;
         }
         /// <summary>
         /// Uses the procedure name from the settings and returns null when that name is empty.

@@ -35,9 +35,9 @@ namespace Data
             // Currencies are handled separately, so one currency's gaps never take another's rate.
             foreach (string waluta in this.Select(o => o.waluta).Distinct().ToList()) 
             {
-                List<KursWaluty> FirstOccurency = FindAll(o => o.waluta.Equals(waluta));
+                List<KursWaluty> Occurrences = FindAll(o => o.waluta.Equals(waluta));
                 KursWaluty LastObject = null;
-                foreach (KursWaluty kw in FirstOccurency)
+                foreach (KursWaluty kw in Occurrences)
                 {
                     if (LastObject == null)
                     {

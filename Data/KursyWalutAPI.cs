@@ -104,16 +104,16 @@ namespace Data
             // The worker gets a copy of the settings, so changing FUstawienia later does not
             // affect a download already running.
             PobierzKursDzienny pobierajacy_dzienny = new PobierzKursDzienny(KursyDziennePLN, new Ustawienia(FUstawienia), IncProgressEvent);
-            PobierzThread o = new PobierzThread(pobierajacy_dzienny.Run);
+            PobierzThread task = new PobierzThread(pobierajacy_dzienny.Run);
             // Must be incremented before BeginInvoke, or the callback could see zero while the
             // second download is still starting.
             counterThread++;
             if (_xml == false)
             {
-                o.BeginInvoke(new AsyncCallback(CallbackDB), o);                                
+                task.BeginInvoke(new AsyncCallback(CallbackDB), task);                                
             }
             else
-                o.BeginInvoke(new AsyncCallback(CallbackXML), o);
+                task.BeginInvoke(new AsyncCallback(CallbackXML), task);
         }
 
         public void PobierzKursyMiesieczne(DateTime _od, DateTime _do, bool _xml = false)
@@ -125,15 +125,15 @@ namespace Data
             }
             KursyECB.Clear();
             PobierzKursMiesieczny pobierajacy_miesieczny = new PobierzKursMiesieczny(KursyECB, new Ustawienia(FUstawienia), IncProgressEvent);
-            PobierzThread o = new PobierzThread(pobierajacy_miesieczny.Run);
+            PobierzThread task = new PobierzThread(pobierajacy_miesieczny.Run);
             counterThread++;
 
             if (_xml == false)
             {
-                o.BeginInvoke(new AsyncCallback(CallbackDB), o);
+                task.BeginInvoke(new AsyncCallback(CallbackDB), task);
             }
             else
-                o.BeginInvoke(new AsyncCallback(CallbackXML), o);
+                task.BeginInvoke(new AsyncCallback(CallbackXML), task);
         }
 
         /// <summary>

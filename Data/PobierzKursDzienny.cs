@@ -155,7 +155,7 @@ namespace Data
         {
             HTTPRequest HTTPRequest = new HTTPRequest();
 
-            int execrefresh = 1;
+            int success = 1;
 
             List<XDocument> XdocList = new List<XDocument>();
 
@@ -202,7 +202,7 @@ namespace Data
                             // other failure makes Run return 0 but the loop continues.
                             if (response == null || response.StatusCode != System.Net.HttpStatusCode.NotFound)
                             {
-                                execrefresh = 0;
+                                success = 0;
                             }
                             TError.Dump(wex);
                         }
@@ -234,18 +234,18 @@ namespace Data
             }
             catch (NullReferenceException _nex)
             {
-                execrefresh = 0;
+                success = 0;
                 TError.Dump(_nex);
             }
             catch (Exception _ex)
             {
-                execrefresh = 0;
+                success = 0;
                 TError.Dump(_ex);
             }
 
             // 1 when everything succeeded or only 404s occurred, otherwise 0; exceptions are
             // logged rather than rethrown.
-            return execrefresh;
+            return success;
         }
     }
 }
