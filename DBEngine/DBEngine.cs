@@ -209,7 +209,7 @@ namespace DBEngine
             IDbCommand l = null;
             try
             {
-                if (l == null && _cnt != null)
+                if (_cnt != null)
                 {
                     l = _cnt.CreateCommand();
                     l.CommandType = CommandType.StoredProcedure;

@@ -1,4 +1,3 @@
-using System.Text;
 using System.Xml.Serialization;
 
 namespace DBEngine
@@ -44,8 +43,7 @@ namespace DBEngine
         /// </summary>
         public string getConnectionString()
         {
-            StringBuilder lStr = new StringBuilder("user id=" + this.user + ";password=" + this.pass + ";Data Source=" + this.instance + ";Trusted_Connection=no;database=" + this.dbdir + "; connection timeout=3;MultipleActiveResultSets=True");
-            return lStr.ToString();
+            return "user id=" + this.user + ";password=" + this.pass + ";Data Source=" + this.instance + ";Trusted_Connection=no;database=" + this.dbdir + "; connection timeout=3;MultipleActiveResultSets=True";
         }
     }
 }

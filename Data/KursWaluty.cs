@@ -167,7 +167,7 @@ namespace Data
             // Truncates to six decimals, no rounding: 0.1234567 becomes 0.123456. The cast to int
             // overflows for rates of about 2147 or more.
             int k = (int)(_wart * 1000000);
-            _wart = (decimal)k / (decimal)1000000;
+            _wart = (decimal)k / 1000000;
         }
     }
 }

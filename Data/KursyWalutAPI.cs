@@ -201,7 +201,7 @@ namespace Data
                 query.Parameters.Add(new SqlParameter("@id_u", System.Data.SqlDbType.Int));
                 // Spreads about 40 progress ticks over all rows. For example, 200 rows gives a
                 // watch of 5, so one tick for every 5 rows.
-                double watch = (double)((double)(KursyDziennePLN.Count + KursyECB.Count) / 40);
+                double watch = (double)(KursyDziennePLN.Count + KursyECB.Count) / 40;
                 double inc = 0;
                 // An empty container is only logged, so the other container is still saved.
                 if (KursyDziennePLN.Count > 0)

@@ -118,7 +118,7 @@ namespace Data
             try
             {                
                 // Aims for about 20 ticks across all years.
-                var watchProgress = (double)((double)FyearCount / 20);
+                var watchProgress = (double)FyearCount / 20;
                 double incProgress = 0;
                 // Fetches one year per request, from the oldest to data_do.Year.
                 while (FyearCount >= 0)
@@ -139,7 +139,6 @@ namespace Data
             }
             catch (WebException e)
             {
-                WebResponse errResp = e.Response;
                 success = 0;
                 TError.Dump(e);
             }

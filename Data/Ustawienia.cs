@@ -190,9 +190,9 @@ namespace Data
             for (int i = 0; i < _in.Length; i++)
             {
                 if (i == 0)
-                    buffer[i] = (byte)((byte)(_in[i] ^ _key) ^ _initVector);
+                    buffer[i] = (byte)(_in[i] ^ _key ^ _initVector);
                 else
-                    buffer[i] = (byte)((byte)(_in[i] ^ _key) ^ _in[i - 1]);
+                    buffer[i] = (byte)(_in[i] ^ _key ^ _in[i - 1]);
             }
             return System.Text.Encoding.UTF8.GetString(buffer, 0, buffer.Length);
         }
