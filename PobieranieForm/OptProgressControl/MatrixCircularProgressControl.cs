@@ -128,7 +128,7 @@ namespace OptProgressControl
             // Twelve spokes, 360 / 12 = 30 degrees apart. This, the alpha limit and the pen must
             // be set before Rotation below, because its setter runs CalculateSpokesPoints, which
             // divides by the count and writes the pen width.
-            m_SpokesCount                    = MINIMUM_OUTER_RADIUS;
+            m_SpokesCount                    = 12;
             // Alpha step is (255 - 15) / 12 = 20, so the spokes fade 255, 235, ... 35.
             m_AlphaLowerLimit                = 15;
             m_Pen                            = new Pen(TickColor, MINIMUM_PEN_WIDTH);
